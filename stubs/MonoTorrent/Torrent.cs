@@ -19,6 +19,7 @@ public class Torrent
         int at = 0;
         var root = (Dictionary<string, object>)Decode(File.ReadAllBytes(path), ref at);
         var info = (Dictionary<string, object>)root["info"];
+        string name = Text(info, "name");
         var torrent = new Torrent
         {
             CreatedBy = Text(root, "created by"),
@@ -35,9 +36,9 @@ public class Torrent
         // Several files lie under a folder called "name".
         if (info.TryGetValue("files", out var files))
             foreach (Dictionary<string, object> file in (List<object>)files)
-                torrent.Add(Path.Combine(((List<object>)file["path"]).Select(Text).Prepend(Text(info, "name")).ToArray()), (long)file["length"]);
+                torrent.Add(Path.Combine(((List<object>)file["path"]).Select(Text).Prepend(name).ToArray()), (long)file["length"]);
         else
-            torrent.Add(Text(info, "name"), (long)info["length"]);
+            torrent.Add(name, (long)info["length"]);
         var pieces = (byte[])info["pieces"];
         for (int i = 0; i < pieces.Length; i += 20)
             torrent.Pieces.Add(pieces[i..(i + 20)]);
