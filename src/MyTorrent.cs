@@ -100,8 +100,8 @@ namespace ConsoleTorrentClient
             while (loading)
             {
                 // The state is read before printing, so one last status line is written after the
-                // manager reports Stopped; the loop never exits on any other state.
-                if (_manager.State == TorrentState.Stopped)
+                // manager reports Stopped, Seeding (the download is complete) or Error.
+                if (_manager.State is TorrentState.Stopped or TorrentState.Seeding or TorrentState.Error)
                     loading = false;
 
                 Console.Write($"\r" +

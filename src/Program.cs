@@ -30,7 +30,6 @@ namespace ConsoleTorrentClient
                 // key.
                 default:
                     Console.WriteLine("Input error\n");   
-                    Console.ReadKey();
                     break;
             }
             // Only Enter starts the download; any other key, or a missing instance after bad

@@ -53,7 +53,7 @@ public class MyTorrentTests
 
         var myTorrent = new MyTorrent(MakeTorrent(), target, port);
         myTorrent.PreparingDownload();
-        myTorrent.StartDownload();
+        Assert.True(Task.Run(myTorrent.StartDownload).Wait(9000));   // returns once the manager seeds
 
         foreach (string file in new[] { "a.txt", "b.txt" })
             Assert.Equal(File.ReadAllBytes(Path.Combine(seed, "c", file)), File.ReadAllBytes(Path.Combine(target, "c", file)));
