@@ -77,7 +77,7 @@ public class TorrentManager(Torrent torrent, string savePath, TorrentSettings se
             PartialProgress = 100.0 * Monitor.DataBytesDownloaded / torrent.Size;
         }
         Monitor.Clock.Stop();
-        State = PartialProgress == 100 ? TorrentState.Seeding : TorrentState.Stopped;
+        State = Monitor.DataBytesDownloaded == torrent.Size ? TorrentState.Seeding : TorrentState.Stopped;
     }
 
     // Reads the piece at offset from, or writes it to, the parts of the files under folder that it spans.
